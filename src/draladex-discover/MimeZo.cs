@@ -78,7 +78,7 @@ namespace MimeZo
             }
             else
             {
-                uc = new UdpClient(new IPEndPoint(ipaLocal, RECEIVE_PORT));
+                uc = new UdpClient(new IPEndPoint(IPAddress.Any, RECEIVE_PORT));
                 ucdisc = new UdpClient(new IPEndPoint(ipaLocal, 0));
                 uc.JoinMulticastGroup(IPAddress.Parse(MULTICAST_IP), ipaLocal);
             }
@@ -122,7 +122,7 @@ namespace MimeZo
                 }
                 catch (SocketException e)
                 {
-                    if(10060 != e.ErrorCode) //anything but time out
+                    if(SocketError.TimedOut != e.SocketErrorCode) //anything but time out
                         throw e;
                 }
             }
