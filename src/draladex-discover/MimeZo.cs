@@ -97,7 +97,7 @@ namespace MimeZo
             }
 
             ucdisc.Send(abDiscoveryRequest, abDiscoveryRequest.Length,
-                new IPEndPoint(IPAddress.Parse("255.255.255.255"), SEND_PORT));
+                new IPEndPoint(IPAddress.Broadcast, SEND_PORT));
 
             dtNow = DateTime.Now;
           
@@ -249,7 +249,7 @@ namespace MimeZo
 
             multicastRequest[iBytesPos] = DRALADEX_DISC_TAG_MULT;
             multicastRequest[iBytesPos + 1] = 1; //length
-            multicastRequest[iBytesPos + 2] = 10; //value
+            multicastRequest[iBytesPos + 2] = DELAY_MULTIPLIER; //value
 
             return multicastRequest;
         }
