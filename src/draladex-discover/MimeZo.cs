@@ -143,7 +143,7 @@ namespace MimeZo
             while (iBytesPos < DISCOVERY_RESPONSE_HEADER.Length)
             {
                 if (iBytesPos >= abResponse.Length ||
-                    abResponse[iBytesPos] != DISCOVERY_RESPONSE_HEADER.ToCharArray()[iBytesPos])
+                    abResponse[iBytesPos] != DISCOVERY_RESPONSE_HEADER[iBytesPos])
                     return null; //not a valid response header
                 iBytesPos++;
             }
@@ -169,9 +169,9 @@ namespace MimeZo
                         for (int i = 0; i < iLength; i++)
                         {
                             if (0 == i)
-                                packet.m_macstring += (abResponse[iBytesPos + 2 + i]).ToString("X2");
+                                packet.m_macstring += abResponse[iBytesPos + 2 + i].ToString("X2");
                             else
-                                packet.m_macstring += "-" + (abResponse[iBytesPos + 2 + i]).ToString("X2");
+                                packet.m_macstring += "-" + abResponse[iBytesPos + 2 + i].ToString("X2");
                         }
                         break;
 
@@ -236,7 +236,7 @@ namespace MimeZo
             int iBytesPos = 0;
             while (iBytesPos < DISCOVERY_REQUEST_HEADER.Length)
             {
-                multicastRequest[iBytesPos] = (byte)DISCOVERY_REQUEST_HEADER.ToCharArray()[iBytesPos];
+                multicastRequest[iBytesPos] = (byte)DISCOVERY_REQUEST_HEADER[iBytesPos];
                 iBytesPos++;
             }
 
