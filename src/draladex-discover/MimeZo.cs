@@ -68,7 +68,7 @@ namespace MimeZo
             
             UdpClient uc, ucdisc;
             byte[] abDiscoveryRequest;
-            DateTime dtNow;
+            DateTime dtStart;
 
             if(null == ipaLocal)
             {
@@ -99,12 +99,12 @@ namespace MimeZo
             ucdisc.Send(abDiscoveryRequest, abDiscoveryRequest.Length,
                 new IPEndPoint(IPAddress.Broadcast, SEND_PORT));
 
-            dtNow = DateTime.Now;
+            dtStart = DateTime.Now;
           
-            while (DateTime.Now.Subtract(dtNow).TotalMilliseconds < WAIT_MS)
+            while (DateTime.Now.Subtract(dtStart).TotalMilliseconds < WAIT_MS)
             {
                 uc.Client.ReceiveTimeout = WAIT_MS -
-                    (int)DateTime.Now.Subtract(dtNow).TotalMilliseconds;
+                    (int)DateTime.Now.Subtract(dtStart).TotalMilliseconds;
 
                 try
                 {
@@ -137,7 +137,7 @@ namespace MimeZo
 
         private static DRALADEXDevice parseDiscoveryResponse(byte[] abResponse)
         {
-            DRALADEXDevice packet = new DRALADEXDevice();
+            DRALADEXDevice device = new DRALADEXDevice();
 
             int iBytesPos = 0;
             while (iBytesPos < DISCOVERY_RESPONSE_HEADER.Length)
@@ -169,9 +169,9 @@ namespace MimeZo
                         for (int i = 0; i < iLength; i++)
                         {
                             if (0 == i)
-                                packet.m_macstring += abResponse[iBytesPos + 2 + i].ToString("X2");
+                                device.m_macstring += abResponse[iBytesPos + 2 + i].ToString("X2");
                             else
-                                packet.m_macstring += "-" + abResponse[iBytesPos + 2 + i].ToString("X2");
+                                device.m_macstring += "-" + abResponse[iBytesPos + 2 + i].ToString("X2");
                         }
                         break;
 
@@ -179,7 +179,7 @@ namespace MimeZo
                         if (IP_FIELD_LENGTH != iLength)
                             return null;
 
-                        packet.m_ipa = IPFromSubArray(abResponse, iBytesPos + 2);
+                        device.m_ipa = IPFromSubArray(abResponse, iBytesPos + 2);
 
                         break;
 
@@ -187,21 +187,21 @@ namespace MimeZo
                         if (IP_FIELD_LENGTH != iLength)
                             return null;
 
-                        packet.m_ipaGateway = IPFromSubArray(abResponse, iBytesPos + 2);
+                        device.m_ipaGateway = IPFromSubArray(abResponse, iBytesPos + 2);
                         break;
 
                     case DRALADEX_DISC_TAG_MASK:
                         if (IP_FIELD_LENGTH != iLength)
                             return null;
 
-                        packet.m_ipaNetmask = IPFromSubArray(abResponse, iBytesPos + 2);
+                        device.m_ipaNetmask = IPFromSubArray(abResponse, iBytesPos + 2);
                         break;
 
                     case DRALADEX_DISC_TAG_APP:
-                        packet.m_strApplication = "";
+                        device.m_strApplication = "";
                         for (int i = 0; i < iLength; i++)
                         {
-                            packet.m_strApplication += (char)abResponse[iBytesPos + 2 + i];
+                            device.m_strApplication += (char)abResponse[iBytesPos + 2 + i];
                         }
                         break;
                     case DRALADEX_DISC_TAG_CRC:
@@ -214,7 +214,7 @@ namespace MimeZo
                 iBytesPos += iLength+2;
             }
 
-            return packet;
+            return device;
         }
 
         private static IPAddress IPFromSubArray(byte[] abPacket, int iStartPos)
